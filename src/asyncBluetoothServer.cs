@@ -1,0 +1,367 @@
+using System;
+using InTheHand.Net;
+using InTheHand.Net.Sockets;
+using InTheHand.Net.Bluetooth;
+using System.Threading;
+using System.IO;
+using System.Text.RegularExpressions;
+
+
+namespace veltaria
+{
+	public class asyncBluetoothServer
+	{
+		public event ChangedEventMethodHandler EventReference;
+
+		public virtual void ValueChanged(string _msg)
+		{
+			if(EventReference != null)
+				EventReference(_msg); // If there are event-handlers registered for the ValueChanged event call them
+		} // end ValueChanged
+
+		public string msgValue
+		{
+			get
+			{
+				return msg;
+			}	
+			set
+			{
+				msg = value;
+				ValueChanged(value);
+			}
+		}
+
+		Guid uUUID = new Guid("00001101-0000-1000-8000-00805F9B34FB");
+		private BluetoothWin32Authentication authenticator;
+		private BluetoothListener blueListener;
+		private BluetoothRadio br;
+		private BluetoothWin32Events BTEvents;
+		private BluetoothDeviceInfo BTDeviceInfo;
+		private string msg;
+
+		public BluetoothRadio initialise()
+		{
+			br = BluetoothRadio.GetPrimaryRadio();
+			var brs = BluetoothRadio.GetAllRadios();
+			br = brs[0]; // default
+
+			foreach(BluetoothRadio _br in brs)
+			{
+				Console.WriteLine("BT Radio stack: " + _br.SoftwareManufacturer.ToString());
+				// Pick the first BTstack with Br
+				if(_br.SoftwareManufacturer.ToString().StartsWith("Br"))
+				{
+					br = _br;
+				}
+			}
+
+			if(br == null){
+				Console.WriteLine("BluetoothRadio is null");
+			}
+			else if(br != null)
+			{
+				if(br.SoftwareManufacturer.ToString().StartsWith("M"))
+				{
+					setDiscoverable();
+				}
+
+				return br;
+			}
+			return null;
+		}
+
+		private bool setDiscoverable()
+		{
+			if(br == null) { return false;}
+
+			if(br.Mode != RadioMode.Discoverable)
+                br.Mode = RadioMode.Discoverable;
+
+			return true;
+		}
+
+		private ServiceRecord buildNewService()
+		{
+			ServiceRecordBuilder builder = new ServiceRecordBuilder();
+
+			builder.AddServiceClass(BluetoothService.HealthDeviceSink);
+			builder.AddServiceClass(BluetoothService.SerialPort);
+			ServiceRecord record = builder.ServiceRecord;
+
+			return record;
+		}
+
+		public void startServer()
+		{
+			blueListener = new BluetoothListener(BluetoothService.SerialPort, buildNewService());
+			blueListener.Authenticate = false;
+			blueListener.Start();
+		}
+
+		public void listenAndAcceptConnection(AsyncCallback callback)
+		{
+			blueListener.BeginAcceptBluetoothClient(callback, blueListener);
+		}
+			
+		private void BluetoothListenerAcceptClientCallback(IAsyncResult result)
+		{
+			var listener = (BluetoothListener)result.AsyncState;
+
+			if(result.IsCompleted) {
+				BluetoothClient conn = listener.EndAcceptBluetoothClient(result);
+
+				// Get the stream
+				Stream stream = conn.GetStream();
+
+				// Unpack the recieved message maybe triggering processing in further classes
+				msg = unpackMessage(stream);
+
+				// Use the Event to emit/raise/trigger a new event with the message
+				ValueChanged(msg);
+				Console.WriteLine (msg);
+
+				// In case a configuration was asked for :
+				if(msg.Length > 100) // Only a conf packet should be longer than some byte
+				{
+					Thread.Sleep(250);
+					// Package the reply
+					sendMsg(stream, "PWA1");
+				}
+
+				stream.Close();
+				conn.Close();
+
+			}
+			else{
+				Console.WriteLine("No result");
+			}
+		}
+
+		public bool pending()
+		{
+			return blueListener.Pending();
+		}
+
+		public void startReceiverThread()
+		{
+
+			AsyncCallback callback = new AsyncCallback(BluetoothListenerAcceptClientCallback);
+			Thread btThread = new Thread(() => { listenAndAcceptConnection(callback);});
+			btThread.Start();
+			Console.WriteLine("Starting new thread");
+
+		}
+
+		public void stopServer()
+		{
+			blueListener.Stop();
+		}
+
+		public void sendMsg(Stream stream, string msg)
+		{
+			byte[] bytes = System.Text.Encoding.ASCII.GetBytes(msg);
+
+			if (stream.CanWrite)
+			{
+				stream.Write(bytes, 0, bytes.Length);
+				// Give some feedback
+				Console.WriteLine("Sending msg: " + (msg));
+
+			} else {
+				Console.WriteLine ("Error: Couldn't write to BT device");
+			}
+		}
+
+		public void sendConfigurationPacket(int memory_size, Stream stream)
+		{
+
+			if(memory_size > 200){
+				memory_size = 200;
+			}
+			else if(memory_size < 1) {
+				memory_size = 1;
+			}
+
+			var time = DateTime.Now;
+
+			byte[] bytes = new byte[70];
+
+
+			// Header is first 6 Bytes
+			// Memory size at byte nr 20 (first byte!)
+
+			bytes[19+1-1] = (byte) 0x01;
+			bytes[19+2-1] = (byte) memory_size;
+			bytes[19+3-1] = 0x00; 
+			bytes[19+14-1] = 0x00;
+			// Kontekst, default 0
+			bytes[19+41-1] = 0x00;
+
+			// Net Cmd - Config device
+			bytes[19+44-1] = 0x01;
+			// Time in Little Endian order
+			bytes[19+45-1] = (byte)(time.Year >> 8); 
+			bytes[19+46-1] = (byte)(time.Year);
+			bytes[19+47-1] = (byte)(time.Month);
+			bytes[19+48-1] = (byte)(time.Day);
+			bytes[19+49-1] = (byte)(time.Hour);
+			bytes[19+50-1] = (byte)(time.Minute);
+			bytes[19+51-1] = (byte)(time.Second);
+
+			if (stream.CanWrite)
+			{
+				stream.Write(bytes, 0, bytes.Length); 	// Give some feedback
+				Console.WriteLine("Configuration packet sent");
+			} else {
+				Console.WriteLine ("Error: Couldn't write to BT device");
+			}
+		}
+
+		private static bool headerStartsWith(byte[] header, string text)
+		{
+			byte[] expected = System.Text.Encoding.ASCII.GetBytes(text);
+			if(expected.Length > header.Length) return false;
+			for(int k = 0; k < expected.Length; k++)
+			{
+				if(header[k] != expected[k]) return false;
+			}
+			return true;
+		}
+
+		public string unpackMessage(Stream stream)
+		{
+			byte[] Message = new byte[70]; // The most basic packet for the UA-767 is the 70 bytes However the most complex one is 87 bytes
+			stream.Read(Message, 0, (int)Message.Length);
+
+			// Header and Byte Length is the first 6 Bytes of the packet and let us see what kind of message it is
+			byte[] headerbyte = new byte[6];
+			Array.Copy(Message, 0, headerbyte, 0, 6);
+
+			// Check for which message type was received : PWR?, PWC1 or CF 
+			if(headerStartsWith(headerbyte, "PWRQCF"))
+			{
+				// Asking if it is fine to transfer
+				return String.Format ("{{\"Type\":1,\"Msg\":\"{0}\"{1}", "PWRQCF", "}");
+			}
+			else if(headerStartsWith(headerbyte, "PWC1"))
+			{
+				// Start Command 
+				return String.Format ("{{\"Type\":1,\"Msg\":\"{0}\"{1}", "PWC1", "}");
+			}
+			else if(headerStartsWith(headerbyte, "PWC0"))
+			{
+				// End Command
+				return String.Format ("{{\"Type\":1,\"Msg\":\"{0}\"{1}", "PWC0", "}");
+			}
+			else {
+				// The byte length is determined by byte 1 and 2
+				int type = Message [0] | Message [1] << 8;
+
+				// Only if Message is a Data Transmitance ... since other message types have no valid bytes in the rest of the pkt structure  
+				if(type == 2)
+				{
+					byte[] byte_length = new byte[2];
+					Array.Copy(Message, 0, byte_length, 0, 2);
+
+					byte Nof_pkts = Message [2];
+					byte Rem_mem = Message [3];
+					byte Transfer_mode = Message [4];
+					byte Extention = Message [5];
+
+			         int deviceType = Message [6] | Message [7] << 8;
+
+					byte D_reserved = Message [8];
+					int Year = Message[9] |Message[10]<<8;
+				    byte Month = Message [11];
+					byte Day = Message [12];
+					byte Hours = Message[13];
+					byte Mins = Message[14];
+					byte Sec = Message[15];
+
+					string date = String.Format("{0}/{1}/{2} {3}:{4}:00", Day, Month, Year, Hours, Mins);
+					DateTime timestamp;
+					DateTime.TryParse(date, out timestamp);
+					string ISOdate = timestamp.ToString("yyyy-MM-dd");
+					string ISOtime = timestamp.ToString("HH:mm");
+
+					// Is the current device time setting
+					byte Style = Message [16];
+					byte TimeZone1 = Message [17];
+					byte TimeZone2 = Message[18];
+					byte PT_INDEX1 = Message[19];
+					byte PT_INDEX2 = Message[20];
+					byte VAL_INDEX1 = Message[21];
+					byte VAL_INDEX2 = Message[22];
+
+					// Need to get the device serial number
+					byte[] devSerialNr = new byte[6];
+					Array.Copy(Message, 23, devSerialNr, 0, 6);
+					string[] arr3 = BitConverter.ToString(devSerialNr).Split('-');
+					string devSerialNrChar = "";
+					foreach(string s in arr3) {
+						devSerialNrChar += Convert.ToChar(Convert.ToUInt32(s, 16));
+					}
+
+					// Check sum for this message is the 56th and 57th byte
+
+					byte[] deviceSerialNumber = new byte[16];
+					Array.Copy(Message, 29, deviceSerialNumber, 0, 6);
+					Array.Copy(Message, 47, deviceSerialNumber, 6, 10);
+
+					string[] arr4 = BitConverter.ToString(deviceSerialNumber).Split ('-');
+					string devSerialNrStr = "";
+					foreach(string s in arr4) {
+						devSerialNrStr += Convert.ToChar(Convert.ToUInt32(s, 16));
+					}
+
+					byte[] data1 = new byte[12];
+
+					Array.Copy(Message, 35, data1, 0, 12);
+					string[] arr = BitConverter.ToString(data1).Split('-');
+					string s1 = "";
+					foreach(string s in arr) {
+						s1 += Convert.ToChar(Convert.ToUInt32(s, 16));
+					}
+
+					byte ERR_CODE1 = Message[57];
+
+					// From Byte 60
+					string ERR_CODE = System.Text.Encoding.ASCII.GetString (Message, 60, 2);
+
+					// From Byte 62
+					int  HYOGL = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 62, 2), 16);
+
+					// From Byte 64
+					int DIAST = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 64, 2),16);
+
+					// From Byte 66
+					int PULSE_RATE = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 66, 2),16);
+
+					// From Byte 68
+					int PPG_LVL = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 68, 2),16);
+					// Calculate Sys 
+					int SYST = HYOGL + DIAST;
+
+					// Other messages are not checked yet
+					// Package into a JSON format
+					string VitalsObj = string.Format("{{\"Type\":{0},\"Device type\":{1},\"Date\":\"{2}\",\"Time\":\"{3}\",\"Serial Number\":\"{4}\",\"Sys\":{5},\"Dia\":{6},\"Puls\":{7},\"MAP\":{8},\"Code\":\"{9}\"{10}", type, deviceType, ISOdate, ISOtime, s1, SYST,DIAST,PULSE_RATE,PPG_LVL,ERR_CODE, "}");
+					string pattern = @"[^\u0020-\u007F]";
+					VitalsObj = Regex.Replace (VitalsObj, pattern, string.Empty);
+					return VitalsObj;
+				}
+				else{
+					return String.Format ("{{\"Type\":{0}{1}", "0","}");
+				}
+			}
+		}
+		// Converts a Byte array to a string
+		// The method returns string which consist of the bytes separated by space
+		public static string ByteArrayToString(byte[] ba)
+		{
+			string hex = BitConverter.ToString(ba);
+			return hex.Replace("-", " ");
+		}
+
+	}
+}
