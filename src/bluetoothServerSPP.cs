@@ -131,7 +131,7 @@ namespace veltaria
 			string addr = args.Device.DeviceAddress.ToString();
 			Console.WriteLine("Address: " + addr);
 
-			if(args.AuthenticationMethod == BluetoothAuthenticationMethod.LegacyPasskey){
+			if(args.AuthenticationMethod == BluetoothAuthenticationMethod.Legacy){
 				args.Pin = accessCode;
 			}
 			else
