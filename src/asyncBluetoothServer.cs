@@ -201,8 +201,8 @@ namespace veltaria
 			// Net Cmd - Config device
 			bytes[19+44-1] = 0x01;
 			// Time in Little Endian order
-			bytes[19+45-1] = (byte)(time.Year >> 8); 
-			bytes[19+46-1] = (byte)(time.Year);
+			bytes[19+45-1] = (byte)(time.Year); 
+			bytes[19+46-1] = (byte)(time.Year >> 8);
 			bytes[19+47-1] = (byte)(time.Month);
 			bytes[19+48-1] = (byte)(time.Day);
 			bytes[19+49-1] = (byte)(time.Hour);
@@ -281,7 +281,7 @@ namespace veltaria
 
 					string date = String.Format("{0}/{1}/{2} {3}:{4}:00", Day, Month, Year, Hours, Mins);
 					DateTime timestamp;
-					DateTime.TryParse(date, out timestamp);
+					DateTime.TryParse(date, System.Globalization.CultureInfo.GetCultureInfo("en-GB"), System.Globalization.DateTimeStyles.None, out timestamp);
 					string ISOdate = timestamp.ToString("yyyy-MM-dd");
 					string ISOtime = timestamp.ToString("HH:mm");
 

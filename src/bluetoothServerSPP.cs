@@ -10,7 +10,7 @@ namespace veltaria
 	public class bluetoothServerSPP
 	{
 		//Changed event handler declaration
-		public delegate void DataReceivedHandler(ua767BluetoothServer sender, string data);
+		public delegate void DataReceivedHandler(bluetoothServerSPP sender, string data);
 		public event DataReceivedHandler DataReceived;
 		DataReceivedHandler onDataReceived;
 
@@ -184,8 +184,8 @@ namespace veltaria
 			//Net Cmd - Config device
 			bytes[19+44-1] = 0x01;
 			//Time in Little Endian order
-			bytes[19+45-1] = (byte)(time.Year >> 8);
-			bytes[19+46-1] = (byte)(time.Year);
+			bytes[19+45-1] = (byte)(time.Year);
+			bytes[19+46-1] = (byte)(time.Year >> 8);
 			bytes[19+47-1] = (byte)(time.Month);
 			bytes[19+48-1] = (byte)(time.Day);
 			bytes[19+49-1] = (byte)(time.Hour);
@@ -265,7 +265,7 @@ namespace veltaria
 
 					string date = String.Format("{0}/{1}/{2} {3}:{4}:00", Day, Month, Year, Hours, Mins);
 					DateTime timestamp;
-					DateTime.TryParse(date, out timestamp);
+					DateTime.TryParse(date, System.Globalization.CultureInfo.GetCultureInfo("en-GB"), System.Globalization.DateTimeStyles.None, out timestamp);
 					string ISOdate = timestamp.ToString("yyyy-MM-dd");
 					string ISOtime = timestamp.ToString("HH:mm");
 
@@ -332,6 +332,7 @@ namespace veltaria
 					string VitalsObj = string.Format("{{\"Type\":{0},\"Device type\":{1},\"Date\":\"{2}\",\"Time\":\"{3}\",\"Serial Number\":\"{4}\",\"Sys\":{5},\"Dia\":{6},\"Puls\":{7},\"MAP\":{8},\"Code\":\"{9}\"{10}", type, deviceType, ISOdate, ISOtime, s1, SYST,DIAST,PULSE_RATE,PPG_LVL,ERR_CODE, "}");
 					string pattern = @"[^\u0020-\u007F]";
 					VitalsObj = Regex.Replace (VitalsObj, pattern, string.Empty);
+					OnDataReceived(this, VitalsObj);
 					return VitalsObj;
 				}
 				else{
@@ -347,7 +348,7 @@ namespace veltaria
 			return hex.Replace("-", " ");
 		}
 
-		protected virtual void OnDataReceived(ua767BluetoothServer sender, string data) {
+		protected virtual void OnDataReceived(bluetoothServerSPP sender, string data) {
 			if (onDataReceived == null)
 				onDataReceived = new DataReceivedHandler(OnDataReceived);
 			if (DataReceived != null)

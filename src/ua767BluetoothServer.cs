@@ -166,8 +166,8 @@ namespace veltaria
             buffer[32] = 0;
             buffer[59] = 0;
             buffer[62] = 1;
-            buffer[63] = (Byte)(now.Year >> 8);
-            buffer[64] = (Byte)(now.Year);
+            buffer[63] = (Byte)(now.Year);
+            buffer[64] = (Byte)(now.Year >> 8);
             buffer[65] = (Byte)(now.Month);
             buffer[66] = (Byte)(now.Day);
             buffer[67] = (Byte)(now.Hour);
@@ -219,19 +219,19 @@ namespace veltaria
                 {
                     int Device_type = buffer[6] | buffer[7] << 8;                                   // Bytes 6-7   = UA-767BT Device type
 
-                    byte day = buffer[11];                                                          // Byte  11    = The day on which measurement was taken
-                    byte month = buffer[12];                                                        // Byte  12    = The month on which measurement was taken
+                    byte month = buffer[11];                                                        // Byte  11    = The month on which measurement was taken
+                    byte day = buffer[12];                                                          // Byte  12    = The day on which measurement was taken
                     int year = buffer[9] | buffer[10] << 8;                                         // Bytes 9-10  = The year on which measurement was taken
                     byte minute = buffer[14];                                                       // Byte  14    = The minute on which measurement was taken (adopted 24-hour time)
                     byte hour = buffer[13];                                                         // Byte  13    = The hour on which measurement was taken (adopted 24-hour time)
                     
                     DateTime date;
                     DateTime.TryParse(String.Format("{0}/{1}/{2} {3}:{4}:00",                       // NB converted to ISO-8601
-                                                    month,
                                                     day,
+                                                    month,
                                                     year,
                                                     hour,
-                                                    minute), out date);
+                                                    minute), System.Globalization.CultureInfo.GetCultureInfo("en-GB"), System.Globalization.DateTimeStyles.None, out date);
                     string Date = date.ToString("yyyy-MM-dd");
                     string Time = date.ToString("HH:mm");
 
@@ -275,6 +275,7 @@ namespace veltaria
 
                     String msg = String.Format("{{\"Type\":{0},\"Device type\":{1},\"Date\":\"{2}\",\"Time\":\"{3}\",\"Serial Number\":\"{4}\",\"Sys\":{5},\"Dia\":{6},\"Puls\":{7},\"MAP\":{8},\"Code\":\"{9}\"{10}", Identifier, Device_type, Date, Time, Device_id, Systolic, Diastolic, PulseRate, MAP, MeasuredFlags, "}");
                     msg = Regex.Replace(msg, @"[^\u0020-\u007F]", string.Empty);
+                    OnDataReceived(this, msg);
                     return msg;
                 }
             }

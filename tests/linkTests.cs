@@ -27,10 +27,11 @@ namespace veltaria.tests
                 Assert.True(server.listenAndGetStream());
                 Assert.Equal("{\"Type\":1,\"Msg\":\"PWRQCF\"}", server.unpackMessage());
                 server.sendConfigurationPacket(150);
-                Assert.StartsWith("{\"Type\":1,\"Msg\":\"PWC", server.unpackMessage());
+                Assert.Equal("{\"Type\":1,\"Msg\":\"PWC1\"}", server.unpackMessage());
                 server.closeStream();
-                helpers.finish(device);
+                Assert.Equal("PWC1", helpers.finish(device));
                 Assert.Equal(150, monitor.memorySize);
+                Assert.Equal(DateTime.Now.Year, monitor.clock.Value.Year);
 
                 device = Task.Run(() => monitor.sendMeasurement());
                 helpers.waitFor(server.pending);

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using Xunit;
 
@@ -18,9 +20,9 @@ namespace veltaria.tests
             other[0] = 3;
             Assert.Equal("{\"Type\":0}", helpers.unpack(server, other));
 
-            string json = helpers.unpack(server, helpers.monitor().measurementPacket());
-            Assert.StartsWith("{\"Type\":2,\"Device type\":767,\"Date\":", json);
-            Assert.EndsWith(",\"Serial Number\":\"514076700001\",\"Sys\":128,\"Dia\":82,\"Puls\":71,\"MAP\":97,\"Code\":\"80\"}", json);
+            // Taken on 25 March: the day is above 12.
+            Assert.Equal("{\"Type\":2,\"Device type\":767,\"Date\":\"2026-03-25\",\"Time\":\"14:07\",\"Serial Number\":\"514076700001\",\"Sys\":128,\"Dia\":82,\"Puls\":71,\"MAP\":97,\"Code\":\"80\"}",
+                helpers.unpack(server, helpers.monitor().measurementPacket()));
         }
 
         [Theory]
@@ -34,6 +36,7 @@ namespace veltaria.tests
                 Assert.Equal(1, packet[19]);
                 Assert.Equal(sizes[1], packet[20]);
                 Assert.Equal(1, packet[62]);
+                Assert.Equal(DateTime.Now.Year, packet[63] | packet[64] << 8);
             }
         }
 
@@ -42,6 +45,25 @@ namespace veltaria.tests
         public void sendMsgWritesTheText(string server)
         {
             Assert.Equal("PWA1", Encoding.ASCII.GetString(helpers.send(server, "PWA1")));
+        }
+
+        [Fact]
+        public void dataReceivedIsRaisedForAMeasurementOnly()
+        {
+            ua767BluetoothServer ua767 = new ua767BluetoothServer();
+            bluetoothServerSPP spp = new bluetoothServerSPP();
+            List<string> heard = new List<string>();
+            ua767.DataReceived += (sender, data) => { Assert.Same(ua767, sender); heard.Add(data); };
+            spp.DataReceived += (sender, data) => { Assert.Same(spp, sender); heard.Add(data); };
+            ua767.btStream = new MemoryStream(Encoding.ASCII.GetBytes("PWRQCF"));
+            spp.btStream = new MemoryStream(Encoding.ASCII.GetBytes("PWRQCF"));
+            ua767.unpackMessage();
+            spp.unpackMessage();
+            Assert.Empty(heard);
+
+            ua767.btStream = new MemoryStream(helpers.monitor().measurementPacket());
+            spp.btStream = new MemoryStream(helpers.monitor().measurementPacket());
+            Assert.Equal(new[] { ua767.unpackMessage(), spp.unpackMessage() }, heard);
         }
 
         [Fact]
