@@ -44,7 +44,7 @@ namespace veltaria
 		{
 			br = BluetoothRadio.GetPrimaryRadio();
 			var brs = BluetoothRadio.GetAllRadios();
-			br = brs[0]; // default
+			br = brs.Length > 0 ? brs[0] : null; // default, none when the machine has no radio
 
 			foreach(BluetoothRadio _br in brs)
 			{
@@ -109,28 +109,43 @@ namespace veltaria
 			var listener = (BluetoothListener)result.AsyncState;
 
 			if(result.IsCompleted) {
-				BluetoothClient conn = listener.EndAcceptBluetoothClient(result);
+				BluetoothClient conn;
+				try {
+					conn = listener.EndAcceptBluetoothClient(result);
+				}
+				catch(ObjectDisposedException) {
+					// The server was stopped before a connection came
+					Console.WriteLine("No connection: server stopped");
+					return;
+				}
 
 				// Get the stream
 				Stream stream = conn.GetStream();
 
-				// Unpack the recieved message maybe triggering processing in further classes
-				msg = unpackMessage(stream);
+				try {
+					// Unpack the recieved message maybe triggering processing in further classes
+					msg = unpackMessage(stream);
 
-				// Use the Event to emit/raise/trigger a new event with the message
-				ValueChanged(msg);
-				Console.WriteLine (msg);
+					// Use the Event to emit/raise/trigger a new event with the message
+					ValueChanged(msg);
+					Console.WriteLine (msg);
 
-				// In case a configuration was asked for :
-				if(msg.Length > 100) // Only a conf packet should be longer than some byte
-				{
-					Thread.Sleep(250);
-					// Package the reply
-					sendMsg(stream, "PWA1");
+					// In case a configuration was asked for :
+					if(msg.Length > 100) // Only a conf packet should be longer than some byte
+					{
+						Thread.Sleep(250);
+						// Package the reply
+						sendMsg(stream, "PWA1");
+					}
 				}
-
-				stream.Close();
-				conn.Close();
+				catch(Exception e) when (e is FormatException || e is IOException) {
+					// Nothing may escape this pool thread: a malformed packet or a broken link ends this connection only
+					Console.WriteLine("Error: " + e.Message);
+				}
+				finally {
+					stream.Close();
+					conn.Close();
+				}
 
 			}
 			else{
@@ -232,7 +247,7 @@ namespace veltaria
 		public string unpackMessage(Stream stream)
 		{
 			byte[] Message = new byte[70]; // The most basic packet for the UA-767 is the 70 bytes However the most complex one is 87 bytes
-			stream.Read(Message, 0, (int)Message.Length);
+			int read = stream.Read(Message, 0, (int)Message.Length);
 
 			// Header and Byte Length is the first 6 Bytes of the packet and let us see what kind of message it is
 			byte[] headerbyte = new byte[6];
@@ -257,9 +272,11 @@ namespace veltaria
 			else {
 				// The byte length is determined by byte 1 and 2
 				int type = Message [0] | Message [1] << 8;
+				// A data packet may come in several reads
+				if(type == 2) read += stream.ReadAtLeast(Message.AsSpan(read), Message.Length - read, false);
 
 				// Only if Message is a Data Transmitance ... since other message types have no valid bytes in the rest of the pkt structure  
-				if(type == 2)
+				if(type == 2 && read == Message.Length) // one cut short by a closed link is no measurement
 				{
 					byte[] byte_length = new byte[2];
 					Array.Copy(Message, 0, byte_length, 0, 2);

@@ -29,7 +29,7 @@ namespace veltaria
 		{
 			br = BluetoothRadio.GetPrimaryRadio();
 			var brs = BluetoothRadio.GetAllRadios();
-			br = brs[0]; // default
+			br = brs.Length > 0 ? brs[0] : null; // default, none when the machine has no radio
 
 			foreach(BluetoothRadio _br in brs)
 			{
@@ -216,7 +216,7 @@ namespace veltaria
 		public string unpackMessage()
 		{
 			byte[] Message = new byte[70]; // The most basic packet for the UA-767 is the 70 bytes However the most complex one is 87 bytes
-			btStream.Read(Message, 0, (int)Message.Length);
+			int read = btStream.Read(Message, 0, (int)Message.Length);
 
 			// Header and Byte Length is the first 6 Bytes of the packet and let us see what kind of message it is
 			byte[] headerbyte = new byte[6];
@@ -241,9 +241,11 @@ namespace veltaria
 			else {
 				// The byte length is determined by byte 1 and 2
 				int type = Message [0] | Message [1] << 8;
+				// A data packet may come in several reads
+				if(type == 2) read += btStream.ReadAtLeast(Message.AsSpan(read), Message.Length - read, false);
 
 				// Only if Message is a Data Transmitance ... since other message types have no valid bytes in the rest of the pkt structure   
-				if(type == 2)
+				if(type == 2 && read == Message.Length) // one cut short by a closed link is no measurement
 				{
 					byte[] byte_length = new byte[2];
 					Array.Copy(Message, 0, byte_length, 0, 2);

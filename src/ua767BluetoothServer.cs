@@ -31,7 +31,7 @@ namespace veltaria
             br = BluetoothRadio.GetPrimaryRadio();
             BluetoothRadio[] radios = BluetoothRadio.GetAllRadios();
 
-            br = radios[0];
+            br = radios.Length > 0 ? radios[0] : null;
 
             foreach (BluetoothRadio r in radios)
             {
@@ -188,7 +188,7 @@ namespace veltaria
         public string unpackMessage()
         {
             Byte[] buffer = new Byte[70] ;
-            btStream.Read(buffer, 0, buffer.Length);
+            int read = btStream.Read(buffer, 0, buffer.Length);
 
             Byte[] command = new Byte[6];
 
@@ -214,8 +214,9 @@ namespace veltaria
 
                 //Identifier and device type  
                 int Identifier = buffer[0] | buffer[1] << 8;                                        // Bytes 0-1   = Identifier 
+                if (Identifier == 2) read += btStream.ReadAtLeast(buffer.AsSpan(read), buffer.Length - read, false); // A data packet may come in several reads
 
-                if (Identifier == 2) // Data packet
+                if (Identifier == 2 && read == buffer.Length) // Data packet, whole: one cut short by a closed link is no measurement
                 {
                     int Device_type = buffer[6] | buffer[7] << 8;                                   // Bytes 6-7   = UA-767BT Device type
 

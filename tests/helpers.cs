@@ -23,7 +23,7 @@ namespace veltaria.tests
 
         public static string unpack(string server, byte[] data)
         {
-            MemoryStream stream = new MemoryStream(data);
+            MemoryStream stream = new halvingStream(data);
             if (server == "ua767") return new ua767BluetoothServer { btStream = stream }.unpackMessage();
             if (server == "spp") return new bluetoothServerSPP { btStream = stream }.unpackMessage();
             return new asyncBluetoothServer().unpackMessage(stream);
@@ -50,6 +50,17 @@ namespace veltaria.tests
         public static void waitFor(Func<bool> condition)
         {
             Assert.True(SpinWait.SpinUntil(condition, 5000), "timed out");
+        }
+
+        // Hands over at most half a 70-byte packet a read, as a link that brings it in two pieces.
+        class halvingStream : MemoryStream
+        {
+            public halvingStream(byte[] data) : base(data) { }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 35));
+            }
         }
 
         public static T finish<T>(Task<T> device)

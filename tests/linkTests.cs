@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
@@ -102,6 +105,35 @@ namespace veltaria.tests
             {
                 server.stopServer();
             }
+        }
+
+        // Either fault, thrown on the accept's pool thread, would end the test process.
+        [Fact]
+        public void asyncServerOutlivesABadPacketAndAStopWhileWaiting()
+        {
+            asyncBluetoothServer server = new asyncBluetoothServer();
+            server.initialise();
+            server.startServer();
+            try
+            {
+                server.startReceiverThread();
+                byte[] packet = helpers.monitor().measurementPacket();
+                packet[62] = (byte)'Z';
+                using (TcpClient link = new TcpClient())
+                {
+                    link.Connect(IPAddress.Loopback, LoopbackStack.Port);
+                    link.ReceiveTimeout = 5000;
+                    link.GetStream().Write(packet);
+                    Assert.Equal(0, link.GetStream().Read(new byte[4]));
+                }
+                server.startReceiverThread();
+                Thread.Sleep(200);
+            }
+            finally
+            {
+                server.stopServer();
+            }
+            Thread.Sleep(200);
         }
 
         [Fact]

@@ -19,8 +19,10 @@ namespace veltaria.tests
             byte[] other = helpers.monitor().measurementPacket();
             other[0] = 3;
             Assert.Equal("{\"Type\":0}", helpers.unpack(server, other));
+            // A measurement cut short by a closed link.
+            Assert.Equal("{\"Type\":0}", helpers.unpack(server, helpers.monitor().measurementPacket()[..40]));
 
-            // Taken on 25 March: the day is above 12.
+            // Taken on 25 March: the day is above 12. It comes in two reads.
             Assert.Equal("{\"Type\":2,\"Device type\":767,\"Date\":\"2026-03-25\",\"Time\":\"14:07\",\"Serial Number\":\"514076700001\",\"Sys\":128,\"Dia\":82,\"Puls\":71,\"MAP\":97,\"Code\":\"80\"}",
                 helpers.unpack(server, helpers.monitor().measurementPacket()));
         }

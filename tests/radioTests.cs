@@ -11,7 +11,8 @@ namespace veltaria.tests
         [InlineData(null, "Microsoft", RadioMode.Discoverable)]
         [InlineData("Widcomm,Microsoft", "Widcomm", RadioMode.Connectable)]
         [InlineData("Microsoft,Broadcom", "Broadcom", RadioMode.Connectable)]
-        public void initialiseChoosesTheRadioInAllThree(string stacks, string chosen, RadioMode mode)
+        [InlineData("none", null, null)]
+        public void initialiseChoosesTheRadioInAllThree(string stacks, string chosen, RadioMode? mode)
         {
             Environment.SetEnvironmentVariable(LoopbackStack.RadiosVariable, stacks);
             try
@@ -19,8 +20,8 @@ namespace veltaria.tests
                 foreach (Func<BluetoothRadio> initialise in new Func<BluetoothRadio>[] { new ua767BluetoothServer().initialise, new bluetoothServerSPP().initialise, new asyncBluetoothServer().initialise })
                 {
                     BluetoothRadio radio = initialise();
-                    Assert.Equal(chosen, radio.SoftwareManufacturer);
-                    Assert.Equal(mode, radio.Mode);
+                    Assert.Equal(chosen, radio?.SoftwareManufacturer);
+                    Assert.Equal(mode, radio?.Mode);
                 }
             }
             finally

@@ -27,12 +27,13 @@ namespace InTheHand.Net
             }
         }
 
-        // The software stack of each radio present, in order; one Microsoft radio when unset.
+        // The software stack of each radio present, in order; one Microsoft radio when unset, none when "none".
         public static string[] RadioStacks
         {
             get
             {
                 string stacks = Environment.GetEnvironmentVariable(RadiosVariable);
+                if (stacks == "none") return new string[0];
                 return (string.IsNullOrEmpty(stacks) ? "Microsoft" : stacks).Split(',');
             }
         }

@@ -37,7 +37,8 @@ namespace InTheHand.Net.Bluetooth
 
         public static BluetoothRadio GetPrimaryRadio()
         {
-            return GetAllRadios()[0];
+            BluetoothRadio[] radios = GetAllRadios();
+            return radios.Length > 0 ? radios[0] : null;
         }
     }
 
