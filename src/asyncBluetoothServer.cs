@@ -32,7 +32,7 @@ namespace veltaria
 			}
 		}
 
-		Guid uUUID = new Guid("00001101-0000-1000-8000-00805F9B34FB");
+		Guid uUUID = BluetoothService.SerialPort;
 		private BluetoothWin32Authentication authenticator;
 		private BluetoothListener blueListener;
 		private BluetoothRadio br;

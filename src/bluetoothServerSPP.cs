@@ -14,7 +14,7 @@ namespace veltaria
 		public event DataReceivedHandler DataReceived;
 		DataReceivedHandler onDataReceived;
 
-		Guid uUUID = new Guid("00001101-0000-1000-8000-00805F9B34FB");
+		Guid uUUID = BluetoothService.SerialPort;
 		string accessCode = "<PAIRING_PIN>";
 		BluetoothWin32Authentication authenticator;
 		BluetoothListener blueListener;

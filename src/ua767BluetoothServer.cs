@@ -18,7 +18,7 @@ namespace veltaria
         public Stream btStream = null;
         private BluetoothWin32Events BTEvents;
         private BluetoothDeviceInfo BTDeviceInfo;
-        private Guid uUUID = new Guid("00001101-0000-1000-8000-00805F9B34FB");
+        private Guid uUUID = BluetoothService.SerialPort;
         private string accessCode = "PAIRING_PIN";
         private string radio_name;
         private DataReceivedHandler onDataReceived;
