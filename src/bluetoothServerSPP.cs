@@ -283,9 +283,9 @@ namespace veltaria
 					// Need to get the device serial number
 					byte[] devSerialNr = new byte[6];
 					Array.Copy(Message, 23, devSerialNr, 0, 6);
-					string[] arr3 = BitConverter.ToString(devSerialNr).Split('-');
+					string[] devSerialNrParts = BitConverter.ToString(devSerialNr).Split('-');
 					string devSerialNrChar = "";
-					foreach(string s in arr3) {
+					foreach(string s in devSerialNrParts) {
 						devSerialNrChar += Convert.ToChar(Convert.ToUInt32(s, 16));
 					}
 
@@ -295,19 +295,19 @@ namespace veltaria
 					Array.Copy(Message, 29, deviceSerialNumber, 0, 6);
 					Array.Copy(Message, 47, deviceSerialNumber, 6, 10);
 
-					string[] arr4 = BitConverter.ToString(deviceSerialNumber).Split ('-');
+					string[] deviceSerialNumberParts = BitConverter.ToString(deviceSerialNumber).Split ('-');
 					string devSerialNrStr = "";
-					foreach(string s in arr4) {
+					foreach(string s in deviceSerialNumberParts) {
 						devSerialNrStr += Convert.ToChar(Convert.ToUInt32(s, 16));
 					}
 
-					byte[] data1 = new byte[12];
+					byte[] deviceId = new byte[12];
 
-					Array.Copy(Message, 35, data1, 0, 12);
-					string[] arr = BitConverter.ToString(data1).Split('-');
-					string s1 = "";
-					foreach(string s in arr) {
-						s1 += Convert.ToChar(Convert.ToUInt32(s, 16));
+					Array.Copy(Message, 35, deviceId, 0, 12);
+					string[] deviceIdParts = BitConverter.ToString(deviceId).Split('-');
+					string deviceIdStr = "";
+					foreach(string s in deviceIdParts) {
+						deviceIdStr += Convert.ToChar(Convert.ToUInt32(s, 16));
 					}
 
 					byte ERR_CODE1 = Message[57];
@@ -316,7 +316,7 @@ namespace veltaria
 					string ERR_CODE = System.Text.Encoding.ASCII.GetString (Message, 60, 2);
 
 					// From Byte 62
-					int  HYOGL = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 62, 2), 16);
+					int  PULSE_PRESSURE = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 62, 2), 16);
 
 					// From Byte 64
 					int DIAST = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 64, 2),16);
@@ -325,13 +325,13 @@ namespace veltaria
 					int PULSE_RATE = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 66, 2),16);
 
 					// From Byte 68
-					int PPG_LVL = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 68, 2),16);
+					int MAP = Convert.ToInt32(System.Text.Encoding.ASCII.GetString (Message, 68, 2),16);
 					// Calculate Sys 
-					int SYST = HYOGL + DIAST;
+					int SYST = PULSE_PRESSURE + DIAST;
 
 					// Other messages are not checked yet
 					// Package into a JSON format
-					string VitalsObj = string.Format("{{\"Type\":{0},\"Device type\":{1},\"Date\":\"{2}\",\"Time\":\"{3}\",\"Serial Number\":\"{4}\",\"Sys\":{5},\"Dia\":{6},\"Puls\":{7},\"MAP\":{8},\"Code\":\"{9}\"{10}", type, deviceType, ISOdate, ISOtime, s1, SYST,DIAST,PULSE_RATE,PPG_LVL,ERR_CODE, "}");
+					string VitalsObj = string.Format("{{\"Type\":{0},\"Device type\":{1},\"Date\":\"{2}\",\"Time\":\"{3}\",\"Serial Number\":\"{4}\",\"Sys\":{5},\"Dia\":{6},\"Puls\":{7},\"MAP\":{8},\"Code\":\"{9}\"{10}", type, deviceType, ISOdate, ISOtime, deviceIdStr, SYST,DIAST,PULSE_RATE,MAP,ERR_CODE, "}");
 					string pattern = @"[^\u0020-\u007F]";
 					VitalsObj = Regex.Replace (VitalsObj, pattern, string.Empty);
 					OnDataReceived(this, VitalsObj);

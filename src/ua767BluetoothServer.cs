@@ -236,28 +236,28 @@ namespace veltaria
                     string Date = date.ToString("yyyy-MM-dd");
                     string Time = date.ToString("HH:mm");
 
-                    Byte[] user_id = new Byte[6];                                                   // Bytes 23-28  = User ID
-                    Array.Copy(buffer, 23, user_id, 0, 6);
-                    string[] parts = BitConverter.ToString(user_id).Split('-');
+                    Byte[] fieldBytes = new Byte[6];                                                // Bytes 23-28  = User ID
+                    Array.Copy(buffer, 23, fieldBytes, 0, 6);
+                    string[] parts = BitConverter.ToString(fieldBytes).Split('-');
                     string User_id = "";
                     foreach (string s in parts)
                     {
                         User_id += Convert.ToChar(Convert.ToUInt32(s, 16));
                     }
 
-                    user_id = new Byte[16];                                                         // Bytes 29-34 and 47-56 = Device serial number
-                    Array.Copy(buffer, 29, user_id, 0, 6);
-                    Array.Copy(buffer, 47, user_id, 6, 10);
-                    parts = BitConverter.ToString(user_id).Split('-');
+                    fieldBytes = new Byte[16];                                                      // Bytes 29-34 and 47-56 = Device serial number
+                    Array.Copy(buffer, 29, fieldBytes, 0, 6);
+                    Array.Copy(buffer, 47, fieldBytes, 6, 10);
+                    parts = BitConverter.ToString(fieldBytes).Split('-');
                     string Device_serial_number = "";
                     foreach (string s in parts)
                     {
                         Device_serial_number += Convert.ToChar(Convert.ToUInt32(s, 16));
                     }
 
-                    user_id = new Byte[12];                                                         // Bytes 35-46  = Device ID
-                    Array.Copy(buffer, 35, user_id, 0, 12);
-                    parts = BitConverter.ToString(user_id).Split('-');
+                    fieldBytes = new Byte[12];                                                      // Bytes 35-46  = Device ID
+                    Array.Copy(buffer, 35, fieldBytes, 0, 12);
+                    parts = BitConverter.ToString(fieldBytes).Split('-');
                     string Device_id = "";
                     foreach (string s in parts)
                     {
@@ -266,13 +266,13 @@ namespace veltaria
 
                     // Blood pressure measurement data
                     string MeasuredFlags = System.Text.Encoding.ASCII.GetString(buffer, 60, 2);               // Bytes 60-61 = Measured flags(compound value)
-                    int Systemic = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(buffer, 62, 2), 16);      // Bytes 62-63 = Systemic
+                    int PulsePressure = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(buffer, 62, 2), 16);      // Bytes 62-63 = Pulse pressure (systolic minus diastolic)
                     int Diastolic = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(buffer, 64, 2), 16);    // Bytes 64-65 = Diastolic
                     int PulseRate = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(buffer, 66, 2), 16);    // Bytes 66-67 = Pulse rate
 
                     int MAP = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(buffer, 68, 2), 16);      // Bytes 68-69 = Mean Arterial Pressure
 
-                    int Systolic = Systemic + Diastolic;
+                    int Systolic = PulsePressure + Diastolic;
 
                     String msg = String.Format("{{\"Type\":{0},\"Device type\":{1},\"Date\":\"{2}\",\"Time\":\"{3}\",\"Serial Number\":\"{4}\",\"Sys\":{5},\"Dia\":{6},\"Puls\":{7},\"MAP\":{8},\"Code\":\"{9}\"{10}", Identifier, Device_type, Date, Time, Device_id, Systolic, Diastolic, PulseRate, MAP, MeasuredFlags, "}");
                     msg = Regex.Replace(msg, @"[^\u0020-\u007F]", string.Empty);
