@@ -72,9 +72,7 @@ namespace veltaria
 
 			builder.AddServiceClass(BluetoothService.HealthDeviceSink);
 			builder.AddServiceClass(BluetoothService.SerialPort);
-			ServiceRecord record = builder.ServiceRecord;
-
-			return record;
+			return builder.ServiceRecord;
 		}
 		public void startServer()
 		{
@@ -119,9 +117,7 @@ namespace veltaria
 
 		public void handlePairing()
 		{
-			EventHandler<BluetoothWin32AuthenticationEventArgs> handler = new EventHandler<BluetoothWin32AuthenticationEventArgs>(handleRequests);
-
-			authenticator = new BluetoothWin32Authentication(handler);
+			authenticator = new BluetoothWin32Authentication(handleRequests);
 
 		}
 
@@ -174,7 +170,7 @@ namespace veltaria
 			// Header is first 6 Bytes
 			// Memory size at byte nr 20 (first byte!)
 
-			bytes[19+1-1] = (byte) 0x01;
+			bytes[19+1-1] = 0x01;
 			bytes[19+2-1] = (byte) memory_size;
 			bytes[19+3-1] = 0x00;
 			bytes[19+14-1] = 0x00;
@@ -216,7 +212,7 @@ namespace veltaria
 		public string unpackMessage()
 		{
 			byte[] Message = new byte[70]; // The most basic packet for the UA-767 is the 70 bytes However the most complex one is 87 bytes
-			int read = btStream.Read(Message, 0, (int)Message.Length);
+			int read = btStream.Read(Message, 0, Message.Length);
 
 			// Header and Byte Length is the first 6 Bytes of the packet and let us see what kind of message it is
 			byte[] headerbyte = new byte[6];
@@ -332,8 +328,7 @@ namespace veltaria
 					// Other messages are not checked yet
 					// Package into a JSON format
 					string VitalsObj = string.Format("{{\"Type\":{0},\"Device type\":{1},\"Date\":\"{2}\",\"Time\":\"{3}\",\"Serial Number\":\"{4}\",\"Sys\":{5},\"Dia\":{6},\"Puls\":{7},\"MAP\":{8},\"Code\":\"{9}\"{10}", type, deviceType, ISOdate, ISOtime, deviceIdStr, SYST,DIAST,PULSE_RATE,MAP,ERR_CODE, "}");
-					string pattern = @"[^\u0020-\u007F]";
-					VitalsObj = Regex.Replace (VitalsObj, pattern, string.Empty);
+					VitalsObj = Regex.Replace (VitalsObj, @"[^\u0020-\u007F]", string.Empty);
 					OnDataReceived(this, VitalsObj);
 					return VitalsObj;
 				}

@@ -117,8 +117,7 @@ namespace veltaria
 
         public void handlePairing()
         {
-            EventHandler<BluetoothWin32AuthenticationEventArgs> _handler = new EventHandler<BluetoothWin32AuthenticationEventArgs>(handleRequests);
-            authenticator = new BluetoothWin32Authentication(_handler);
+            authenticator = new BluetoothWin32Authentication(handleRequests);
         }
 
         private void handleRequests(object sender, BluetoothWin32AuthenticationEventArgs args)
